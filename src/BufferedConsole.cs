@@ -102,8 +102,10 @@ namespace BufferedConsoleAccess {
                 characterBuffer = new CharInfo[value.Width * value.Height];
 
                 //This something has got to be somewhat wrong, but c'est la vie.
-                Console.SetBufferSize(value.Width, value.Height);
-                Console.SetWindowSize(value.Width, value.Height);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                    Console.SetBufferSize(value.Width, value.Height);
+                    Console.SetWindowSize(value.Width, value.Height);
+                }
             }
         }
 
