@@ -101,8 +101,10 @@ namespace BufferedConsoleAccess {
                 // Resizing discards the old contents; the new grid starts as all zero cells.
                 characterBuffer = new CharInfo[value.Width * value.Height];
 
-                //This something has got to be somewhat wrong, but c'est la vie.
+                // The console buffer may never be smaller than its window, so the window first
+                // shrinks to fit both the old and the new size.
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                    Console.SetWindowSize(Math.Min(value.Width, Console.WindowWidth), Math.Min(value.Height, Console.WindowHeight));
                     Console.SetBufferSize(value.Width, value.Height);
                     Console.SetWindowSize(value.Width, value.Height);
                 }
