@@ -217,7 +217,7 @@ namespace BufferedConsoleAccess {
         private void OverwriteRectangleCharacter(Point p, CharInfo c) {
             // The range check comes first because clipped cells must not be read or merged.
             if (p.X < 0 || p.Y < 0 || p.X >= Size.Width || p.Y >= Size.Height) return;
-            CharInfo existing = GetCharacter(new Point(p.X, p.Y));
+            CharInfo existing = GetCharacter(p);
             byte[][] ascii = new byte[][] { new byte[] { 32, 179, 179, 179, 196, 192, 218, 195, 196, 217, 191, 180, 196, 193, 194, 197 },
                                             new byte[] { 32, 186, 186, 186, 205, 200, 201, 204, 205, 188, 187, 185, 205, 202, 203, 206 } };
             bool doubled = false;
