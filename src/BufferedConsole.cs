@@ -221,24 +221,24 @@ namespace BufferedConsoleAccess {
             byte[][] ascii = new byte[][] { new byte[] { 32, 179, 179, 179, 196, 192, 218, 195, 196, 217, 191, 180, 196, 193, 194, 197 },
                                             new byte[] { 32, 186, 186, 186, 205, 200, 201, 204, 205, 188, 187, 185, 205, 202, 203, 206 } };
             bool doubled = false;
-            byte a = 0;
-            byte b = 0;
+            byte newIndex = 0;
+            byte existingIndex = 0;
             for (int i = 0; i < 2; i++) {
                 for (int j = 0; j < 16; j++) {
                     // The table row where the new character is found sets whether the result uses
                     // the single or double row.
                     if (ascii[i][j] == (byte)c.Character) {
-                        a = (byte)j;
+                        newIndex = (byte)j;
                         doubled = i == 1;
                     }
-                    // An existing character not in either row leaves b at 0, so the new piece
-                    // replaces it unmerged.
-                    if (ascii[i][j] == (byte)existing.Character) b = (byte)j;
+                    // An existing character not in either row leaves existingIndex at 0, so the
+                    // new piece replaces it unmerged.
+                    if (ascii[i][j] == (byte)existing.Character) existingIndex = (byte)j;
                 }
             }
             // Table indices act as bit sets, so OR-ing the new and existing indices keeps the
             // edges of both pieces and the joined shape is looked up in the new piece's row.
-            c.Character = (char)(ascii[doubled ? 1 : 0][(a | b) & 0x0f]);
+            c.Character = (char)(ascii[doubled ? 1 : 0][(newIndex | existingIndex) & 0x0f]);
             SetCharacter(p,c);
         }
         #endregion
