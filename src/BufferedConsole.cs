@@ -92,8 +92,8 @@ namespace BufferedConsoleAccess {
             }
             set {
                 // Each dimension must fit the unsigned 16-bit coordinates handed to the console.
-                if (value.Width <= 0 || value.Width > 0xFFFF || value.Height <= 0 || value.Height > 0xFFFF)
-                    throw new ArgumentOutOfRangeException(string.Format("Size must be between {0}x{0} and {1}x{1}.", 1, 0xFFFF));
+                if (value.Width <= 0 || value.Width > ushort.MaxValue || value.Height <= 0 || value.Height > ushort.MaxValue)
+                    throw new ArgumentOutOfRangeException(string.Format("Size must be between {0}x{0} and {1}x{1}.", 1, ushort.MaxValue));
                 bufferPosition = new Coord(0, 0);
                 bufferSize = new Coord((ushort)value.Width, (ushort)value.Height);
                 // The write area is inclusive, so an 80x50 grid spans 0..79 by 0..49.
